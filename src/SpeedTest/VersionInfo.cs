@@ -1,3 +1,9 @@
+using System.Reflection;
+
+[assembly: AssemblyVersion(SpeedTest.VersionInfo.AssemblyVersion)]
+[assembly: AssemblyFileVersion(SpeedTest.VersionInfo.FileVersion)]
+[assembly: AssemblyInformationalVersion(SpeedTest.VersionInfo.InformationalVersion)]
+
 namespace SpeedTest;
 
 public static class VersionInfo
