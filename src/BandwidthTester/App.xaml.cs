@@ -89,6 +89,7 @@ namespace BandwidthTester
 
         public static void Quit()
         {
+            throw new QuitException();
         }
 
         // Code to execute on Unhandled Exceptions

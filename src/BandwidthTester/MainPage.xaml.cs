@@ -58,6 +58,7 @@ namespace BandwidthTester
             button1.Visibility = Visibility.Collapsed;
             progressBar1.Value = 0;
             textBox2.Text = "0 %";
+            speed = 0;
 
             // this gets called when the entire downloading process is completed
             webClient.DownloadStringCompleted += new DownloadStringCompletedEventHandler(webClient_DownloadStringCompleted);
@@ -105,13 +106,13 @@ namespace BandwidthTester
             // divisor is 0 and the result is 0.
             siz /= 1024;
             long seconds = (long)sw.Elapsed.TotalSeconds;
-            long speedg = seconds != 0 ? siz / seconds : 0; // final calculation for speed (not shown)
+            long speedg = seconds != 0 ? siz / seconds : 0; // final calculation for speed
             sw.Reset(); // reset stopwatch
 
             // make output visible
             textBox1.Text = "Download complete!";
             button1.Visibility = Visibility.Visible;
-            result.Visibility = Visibility.Collapsed;
+            result.Text = "Download speed: " + speedg + " KB/sec";
 
         }
 
@@ -126,8 +127,8 @@ namespace BandwidthTester
             long bytes = e.BytesReceived;
             bytes /= 1024; // kilobytes received so far
             // Whole seconds only. Example: 3,145,728 bytes is 3072 KB, and 4.9 s counts as 4 s,
-            // giving 768 KB/sec. Within the first second the divisor is 0, so the last shown speed
-            // stays, including one from a previous run.
+            // giving 768 KB/sec. Within the first second the divisor is 0, so the speed shown stays
+            // at the 0 that testspeed set.
             long seconds = (long)sw1.Elapsed.TotalSeconds;
             if (seconds != 0)
                 speed = bytes / seconds; // downloading speed computation
