@@ -168,8 +168,9 @@ namespace BandwidthTester
             else
             {
                 MessageBox.Show("Download was interrupted. Please press OK to go back to the home page.");
-                // Navigate adds a new HomePage entry rather than going back to the existing one.
-                NavigationService.Navigate(new Uri("/HomePage.xaml", UriKind.Relative));
+                // GoBack returns to the existing HomePage and drops this page from the back stack,
+                // so Back on the home page can still leave the app.
+                NavigationService.GoBack();
 
             }
             base.OnNavigatedTo(e);
