@@ -261,8 +261,9 @@ public partial class MainForm : Form
     var foreColor = selected ? Color.White : Color.FromArgb(51, 65, 85);
 
     using var background = new SolidBrush(backColor);
+    using var font = new Font("Segoe UI Semibold", 9F);
     e.Graphics.FillRectangle(background, e.Bounds);
-    TextRenderer.DrawText(e.Graphics, page.Text, new Font("Segoe UI Semibold", 9F), e.Bounds, foreColor, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+    TextRenderer.DrawText(e.Graphics, page.Text, font, e.Bounds, foreColor, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
   }
 
   private void LanguageComboBox_SelectedIndexChanged(object? sender, EventArgs e)

@@ -154,7 +154,7 @@ ORDER BY r.StartedUtc DESC, d.IdBenchmarkResult;
         using var migrate = connection.CreateCommand();
         // Backfills only rows whose TestCode is empty, so rerunning it on every start leaves coded
         // rows alone. RAM rows get RAM, names matching a write word in several languages get
-        // WRITE, and all others get READ.
+        // WRITE, and all others get READ. lower() folds only ASCII, so "Écrit" has its own pattern.
         migrate.CommandText = """
 UPDATE BenchmarkResult
 SET TestCode = CASE
@@ -162,7 +162,10 @@ SET TestCode = CASE
     WHEN lower(TestName) LIKE '%writ%'
       OR lower(TestName) LIKE '%escrit%'
       OR lower(TestName) LIKE '%schreib%'
-      OR lower(TestName) LIKE '%écrit%' THEN 'WRITE'
+      OR lower(TestName) LIKE '%écrit%'
+      OR TestName LIKE '%Écrit%'
+      OR lower(TestName) LIKE '%escriptura%'
+      OR lower(TestName) LIKE '%scrittura%' THEN 'WRITE'
     ELSE 'READ'
 END
 WHERE TestCode = '';
