@@ -300,7 +300,7 @@ public partial class MainForm : Form
   private void ApplyLocalization()
   {
     titleLabel.Text = LocalizationService.Get("AppTitle");
-    Text = $"{titleLabel.Text} · v1.2.0";
+    Text = $"{titleLabel.Text} · v{VersionInfo.AppVersion}";
     subtitleLabel.Text = LocalizationService.Get("AppSubtitle");
     testTabPage.Text = LocalizationService.Get("TestsTab");
     historyTabPage.Text = LocalizationService.Get("History");
