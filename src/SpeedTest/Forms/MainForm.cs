@@ -234,12 +234,12 @@ public partial class MainForm : Form
     statusLabel.Text = LocalizationService.Get("Ready");
     progressBar.Value = 0;
     // Unlike startup, reset checks every listed drive, including removable ones.
-    PopulateSelection(true);
+    SetAllDrivesChecked(true);
   }
-  private void SelectAllButton_Click(object? sender, EventArgs e) => PopulateSelection(true);
-  private void ClearButton_Click(object? sender, EventArgs e) => PopulateSelection(false);
+  private void SelectAllButton_Click(object? sender, EventArgs e) => SetAllDrivesChecked(true);
+  private void ClearButton_Click(object? sender, EventArgs e) => SetAllDrivesChecked(false);
 
-  private void PopulateSelection(bool value)
+  private void SetAllDrivesChecked(bool value)
   {
     for (var i = 0; i < drivesCheckedListBox.Items.Count; i++)
       drivesCheckedListBox.SetItemChecked(i, value);
