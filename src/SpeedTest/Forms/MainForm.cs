@@ -378,7 +378,6 @@ public partial class MainForm : Form
     {
       var local = entry.StartedLocal.ToString("g");
       var run = $"#{entry.IdBenchmarkRun}";
-      var target = entry.Target;
       var test = entry.TestCode switch
       {
         "RAM" => LocalizationService.Get("MemoryCopy"),
@@ -388,7 +387,7 @@ public partial class MainForm : Form
       };
       // An entry with Iterations > 0 counts as successful and shows the localized "Completed".
       // Otherwise its stored status is shown.
-      return new(local, run, target, test, entry.Iterations > 0 ? $"{entry.AverageMegabytesPerSecond:N0}" : "—", entry.Iterations > 0 ? $"{entry.MinimumMegabytesPerSecond:N0}" : "—", entry.Iterations > 0 ? $"{entry.MaximumMegabytesPerSecond:N0}" : "—", entry.Iterations > 0 ? LocalizationService.Get("Completed") : entry.Status);
+      return new(local, run, entry.Target, test, entry.Iterations > 0 ? $"{entry.AverageMegabytesPerSecond:N0}" : "—", entry.Iterations > 0 ? $"{entry.MinimumMegabytesPerSecond:N0}" : "—", entry.Iterations > 0 ? $"{entry.MaximumMegabytesPerSecond:N0}" : "—", entry.Iterations > 0 ? LocalizationService.Get("Completed") : entry.Status);
     }
   }
 }
